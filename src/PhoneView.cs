@@ -15,6 +15,8 @@ using ButtonControl;
 
 namespace PhoneControl {
     public partial class PhoneView : UserControl {
+        public const string FONTFAMILY = "Microsoft Sans Serif";
+
         /// <summary>
         /// destination is the current partner and can be null once the call has been reset.
         /// </summary>
