@@ -119,7 +119,8 @@ namespace STM {
         }
 
         public void DeleteSession(IClassRoom cr, ISession session) {
-            if (((ClassRoom)cr).Sessions.Remove(session))
+            ClassRoom room = cr as ClassRoom;
+            if (room != null && room.Sessions.Remove(session))
                 Raise(cr, null, true, e => e.RaiseClassRoomSessionChanged(cr, session, StateOperation.Remove));
         }
 
@@ -157,10 +158,11 @@ namespace STM {
             get { return classRooms; }
         }
 
-        // Raises on the connections of user, and with toAll on those of every user in the classroom.
+        // Raises on the connections of user, and with toAll on those of every user in the classroom;
+        // a user who is in no classroom (cr null) hears only of their own doings.
         private void Raise(IClassRoom cr, IUser user, bool toAll, Action<Events> raise) {
             foreach (Connection connection in connections.ToArray()) {
-                if (connection.Me == user || (toAll && cr.UserListInterface.Contains(connection.Me)))
+                if (connection.Me == user || (toAll && cr != null && cr.UserListInterface.Contains(connection.Me)))
                     raise(connection.Events);
             }
         }
