@@ -21,7 +21,7 @@ public class PhoneViewTests : IDisposable {
     private readonly IClassRoom room;
     private readonly ISession group;
     private readonly IUser ann, bob, cid;
-    private readonly IStateManager annManager, cidManager;
+    private readonly Dictionary<IUser, IStateManager> managers = new Dictionary<IUser, IStateManager>();
     private readonly PhoneView a, b, c;
 
     public PhoneViewTests() {
@@ -33,20 +33,19 @@ public class PhoneViewTests : IDisposable {
 
         room = server.CreateClassRoom("Classroom");
         group = server.CreateSession(room, "Group", SessionType.GroupSession);
-        IStateManager bobManager;
-        a = Join(ann, out annManager);
-        b = Join(bob, out bobManager);
-        c = Join(cid, out cidManager);
+        a = Join(ann);
+        b = Join(bob);
+        c = Join(cid);
         form.Show();
     }
 
-    private PhoneView Join(IUser user, out IStateManager manager) {
+    private PhoneView Join(IUser user) {
         server.AddUser(room, user);
         server.AddUserToSession(room, group, user);
         PhoneView view = new PhoneView();
         form.Controls.Add(view);
-        manager = server.Connect(user);
-        view.SetSTMInterface(manager);
+        managers[user] = server.Connect(user);
+        view.SetSTMInterface(managers[user]);
         view.SetGroup(group);
         view.SetCommand(CommandType.Enable);
         return view;
@@ -181,8 +180,8 @@ public class PhoneViewTests : IDisposable {
         Connect(a, b, bob);
         ISession session = CallSession(ann);
         object reply = null;
-        cidManager.CommonOperationsInterface.Events.eventUserObjectReceived += (sender, cr, obj) => reply = obj;
-        cidManager.CommonOperationsInterface.SendObject(room, ann, new PhoneCommandObject(PhoneCommand.CallMe, string.Empty));
+        managers[cid].CommonOperationsInterface.Events.eventUserObjectReceived += (sender, cr, obj) => reply = obj;
+        managers[cid].CommonOperationsInterface.SendObject(room, ann, new PhoneCommandObject(PhoneCommand.CallMe, string.Empty));
         Assert.Equal(PhoneCommand.Decline, ((PhoneCommandObject)reply).command); // busy: Ann declines Cid by herself
         Assert.Equal(PhoneState.InACall, a.State);
 
@@ -328,12 +327,12 @@ public class PhoneViewTests : IDisposable {
     [Fact]
     public void DeclinesAndSessionsThatAreNotThisCallsAreIgnored() {
         Call(a, bob);
-        cidManager.CommonOperationsInterface.SendObject(room, bob, new PhoneCommandObject(PhoneCommand.Decline, string.Empty));
+        managers[cid].CommonOperationsInterface.SendObject(room, bob, new PhoneCommandObject(PhoneCommand.Decline, string.Empty));
         Assert.Equal(PhoneState.Ringing, b.State);
 
         Click(b, "buttonCall");
-        cidManager.CommonOperationsInterface.CreateSession(room, "Other", SessionType.CallSession);
-        cidManager.CommonOperationsInterface.DeleteSession(room, ((ClassRoom)room).Sessions.Last());
+        managers[cid].CommonOperationsInterface.CreateSession(room, "Other", SessionType.CallSession);
+        managers[cid].CommonOperationsInterface.DeleteSession(room, ((ClassRoom)room).Sessions.Last());
         Assert.Equal(PhoneState.InACall, a.State);
         Assert.Equal(PhoneState.InACall, b.State);
     }
@@ -353,7 +352,7 @@ public class PhoneViewTests : IDisposable {
 
     [Fact]
     public void TheSameInterfaceTwiceHooksItsEventsOnce() {
-        a.SetSTMInterface(annManager); // the second time: Join set it first
+        a.SetSTMInterface(managers[ann]); // the second time: Join set it first
         Call(c, ann);
         Assert.Equal(PhoneState.Ringing, a.State);
         Assert.Equal(PhoneState.Calling, c.State);
