@@ -28,7 +28,7 @@ namespace Audio {
 
         private readonly int dataInterval;
         private Timer timer;
-        private int played;  // counts the sounds played, so that a stale tick raises nothing
+        private int played;  // bumped by every stop, so that a tick of a stopped sound raises nothing
         private int length;  // milliseconds
 
         internal ExternalOutputControl(string device, int dataInterval) {
