@@ -84,13 +84,11 @@ namespace STM.Objects {
     }
 
     public class Session : ISession {
-        public Session(string id, SessionType type) {
+        public Session(string id) {
             SessionId = id;
-            Type = type;
         }
 
         public string SessionId { get; }
-        public SessionType Type { get; }
         public UserList UserListInterface { get; } = new UserList();
 
         /// <summary>

@@ -83,12 +83,11 @@ namespace STM {
     }
 
     public class StateServer {
-        private readonly ClassRoomList classRooms = new ClassRoomList();
         private readonly List<Connection> connections = new List<Connection>();
 
         public IClassRoom CreateClassRoom(string name) {
             ClassRoom cr = new ClassRoom(name);
-            classRooms.Add(cr);
+            ClassRooms.Add(cr);
             return cr;
         }
 
@@ -112,7 +111,7 @@ namespace STM {
         }
 
         public ISession CreateSession(IClassRoom cr, string id, SessionType type) {
-            Session session = new Session(id, type);
+            Session session = new Session(id);
             ((ClassRoom)cr).Sessions.Add(session);
             Raise(cr, null, true, e => e.RaiseClassRoomSessionChanged(cr, session, StateOperation.Add));
             return session;
@@ -154,14 +153,12 @@ namespace STM {
             }
         }
 
-        internal ClassRoomList ClassRooms {
-            get { return classRooms; }
-        }
+        internal ClassRoomList ClassRooms { get; } = new ClassRoomList();
 
         // Raises on the connections of user, and with toAll on those of every user in the classroom;
         // a user who is in no classroom (cr null) hears only of their own doings.
         private void Raise(IClassRoom cr, IUser user, bool toAll, Action<Events> raise) {
-            foreach (Connection connection in connections.ToArray()) {
+            foreach (Connection connection in connections) {
                 if (connection.Me == user || (toAll && cr != null && cr.UserListInterface.Contains(connection.Me)))
                     raise(connection.Events);
             }
