@@ -145,9 +145,11 @@ namespace PhoneControl {
 
                 // The classroom lookup above runs on every call. Handlers are attached only when
                 // the interface differs from the current one, so passing the same interface again
-                // does not subscribe twice.
+                // does not subscribe twice. A different interface first unhooks the previous one.
                 if (stateManager == istm)
                     return;
+                if (stateManager != null)
+                    SetSTMInterface(null);
                 // hook up callback functions
                 istm.CommonOperationsInterface.Events.eventUserObjectReceived += this.onUserObjReceived;
                 istm.Events.eventClassRoomUserChanged += this.onClassRoomUserChanged;
@@ -363,6 +365,11 @@ namespace PhoneControl {
         }
 
         private void onSessionUserChanged (IClassRoom cr, ISession se, IUser user, StateOperation operation) {
+            if (listBox1.InvokeRequired) { // this will be called from a different thread, pass it to the UI thread
+                listBox1.BeginInvoke(new STM.Events.STMSessionUserChanged(this.onSessionUserChanged), new object[] {cr, se, user, operation});
+                return;
+            }
+
             if (se.Equals(groupSession)) {
                 if (operation == StateOperation.Add)
                     addUser(user);
@@ -963,12 +970,15 @@ namespace PhoneControl {
                 }
 
                 
-                e.Graphics.FillRectangle(new SolidBrush(color), e.Bounds);
-                e.Graphics.DrawString(name, 
-                                      new Font(FONTFAMILY, 9, style), 
-                                      new SolidBrush(Color.Black), 
-                                      e.Bounds, 
-                                      drawFormat);
+                using (SolidBrush brush = new SolidBrush(color))
+                    e.Graphics.FillRectangle(brush, e.Bounds);
+                using (Font font = new Font(FONTFAMILY, 9, style))
+                    e.Graphics.DrawString(name, 
+                                          font, 
+                                          Brushes.Black, 
+                                          e.Bounds, 
+                                          drawFormat);
+                drawFormat.Dispose();
 
                 if (userIcon != null)
                     e.Graphics.DrawIcon(userIcon, e.Bounds.X, e.Bounds.Y);

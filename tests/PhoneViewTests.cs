@@ -114,6 +114,17 @@ public class PhoneViewTests : IDisposable {
         server.RemoveUserFromSession(room, group, bob);
         Assert.Equal(new object[] { cid, dan }, List(a).Items.Cast<object>());
 
+        IUser eve = new User("Eve", UserType.Student); // the state manager's events come on its own thread
+        server.AddUser(room, eve);
+        Control.CheckForIllegalCrossThreadCalls = true;
+        Exception error = null;
+        Thread worker = new Thread(() => error = Xunit.Record.Exception(() => server.AddUserToSession(room, group, eve)));
+        worker.Start();
+        worker.Join();
+        Assert.Null(error);
+        Application.DoEvents();
+        Assert.Equal(new object[] { cid, dan, eve }, List(a).Items.Cast<object>());
+
         a.SetSTMInterface(null);
         Call(c, ann);
         Assert.Equal(PhoneState.Calling, c.State);
