@@ -88,10 +88,10 @@ namespace PhoneControl {
                                                        new Bitmap(LoadIcon("disconnecte.bmp")));
 
             // replace the use of graphics objects to pin point audio output with pictures
-            pictureSpeakerOff1.Image = (Image)new Bitmap(LoadIcon("speakeroff1.bmp"));
-            pictureSpeakerOff2.Image = (Image)new Bitmap(LoadIcon("speakeroff2.bmp"));
-            pictureSpeakerOn1.Image  = (Image)new Bitmap(LoadIcon("speakeron1.bmp"));
-            pictureSpeakerOn2.Image  = (Image)new Bitmap(LoadIcon("speakeron2.bmp"));
+            pictureSpeakerOff1.Image = new Bitmap(LoadIcon("speakeroff1.bmp"));
+            pictureSpeakerOff2.Image = new Bitmap(LoadIcon("speakeroff2.bmp"));
+            pictureSpeakerOn1.Image  = new Bitmap(LoadIcon("speakeron1.bmp"));
+            pictureSpeakerOn2.Image  = new Bitmap(LoadIcon("speakeron2.bmp"));
 
             int width  = pictureSpeakerOff1.Width + pictureSpeakerOff2.Width;
             int height = pictureSpeakerOff1.Height;
@@ -133,7 +133,7 @@ namespace PhoneControl {
                 classRoom = null;
                 // find the class room of myself that's not the "MyInformation"
                 for (int i = 0; i < istm.ClassRoomListInterface.Count; i++) {
-                    IClassRoom cr = istm.ClassRoomListInterface.GetClassRoomInterface(i) as IClassRoom;
+                    IClassRoom cr = istm.ClassRoomListInterface.GetClassRoomInterface(i);
                     if (cr.Name.Contains(CMCCommon.CMCCommonDefs.CMC_SYSC_MYINFO))//"MyInformation"
                         continue;
 
@@ -879,7 +879,7 @@ namespace PhoneControl {
             PropertyBag props = new PropertyBag();
             props.SetProperty(key, value);
             // Applies to this user only. Does nothing when there is no call session.
-            stateManager.AudioOperationsInterface.SetProperties(classRoom, (IItem)me, (IItem)callSession, props, UtilPropertySetType.Self);
+            stateManager.AudioOperationsInterface.SetProperties(classRoom, me, callSession, props, UtilPropertySetType.Self);
         }
 
         private void SetOurSessionProperty(string newid) {
