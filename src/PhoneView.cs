@@ -46,7 +46,7 @@ namespace PhoneControl {
         private bool answerPending;
 
         private string audioPlaybackDevice = string.Empty;
-        private string pathSep = string.Empty;
+        private string assemblyDirectory = string.Empty;
 
         public PhoneView() {
             stateManager = null;
@@ -64,11 +64,11 @@ namespace PhoneControl {
             SetAudioPlaybackDevice("");
 
             // for local file access
-            pathSep = Assembly.GetExecutingAssembly().Location;
-            // pathSep holds the assembly's directory. Any trailing backslash is trimmed so that
-            // appending "\\ringtone.wav" gives exactly one separator.
-            pathSep = Path.GetDirectoryName(pathSep);
-            pathSep = pathSep.TrimEnd(new char[] {'\\'});
+            assemblyDirectory = Assembly.GetExecutingAssembly().Location;
+            // Any trailing backslash is trimmed so that appending "\\ringtone.wav" gives exactly one
+            // separator.
+            assemblyDirectory = Path.GetDirectoryName(assemblyDirectory);
+            assemblyDirectory = assemblyDirectory.TrimEnd(new char[] {'\\'});
 
             // This must run before SetState, SetActivity and SetControlImage below, because they
             // touch the designer controls.
@@ -604,7 +604,7 @@ namespace PhoneControl {
                 return;
 
 
-            loopFile = pathSep + "\\ringtone.wav";
+            loopFile = assemblyDirectory + "\\ringtone.wav";
             eoc.Open(loopFile);
             eoc.Play();
 
@@ -623,7 +623,7 @@ namespace PhoneControl {
             if (eoc == null)
                 return;
 
-            eoc.Open(pathSep + "\\phonepickup.wav");
+            eoc.Open(assemblyDirectory + "\\phonepickup.wav");
             eoc.Play();
             // Cleared so the ringtone is not reopened when this sound ends.
             playLoop = false;
@@ -633,7 +633,7 @@ namespace PhoneControl {
             if (eoc == null)
                 return;
 
-            eoc.Open(pathSep + "\\phonehangup.wav");
+            eoc.Open(assemblyDirectory + "\\phonehangup.wav");
             eoc.Play();
             playLoop = false; 
         }
@@ -727,11 +727,10 @@ namespace PhoneControl {
         }
 
         private void SetActivity(MainState state) {
-            // newState holds the state before the change.
-            MainState newState = activityState;
+            MainState oldState = activityState;
             activityState = state;
 
-            bool changed = (newState != activityState);
+            bool changed = (oldState != activityState);
 
             // This branch runs on every call, not only on a change. For example, enabling again
             // resends the unmute during a call. The event below fires only on a change.
@@ -820,10 +819,7 @@ namespace PhoneControl {
             SendCommand(destination, classRoom, new PhoneCommandObject(PhoneCommand.Decline, string.Empty));       // send a hang up command to the destination
         }
 
-        /// <summary>
-        /// destination is the user who sent the object, not this user.
-        /// </summary>
-        private void onUserObjReceived(IUser destination, IClassRoom classRoom, object userObj) {
+        private void onUserObjReceived(IUser sender, IClassRoom cr, object userObj) {
             PhoneCommandObject obj = userObj as PhoneCommandObject;
             if (obj == null)
                 return;
@@ -831,30 +827,29 @@ namespace PhoneControl {
             IUser me = null;
             stateManager.WhoAmI(ref me);
 
-            if (destination.Equals(me)) // never send to myself
+            if (sender.Equals(me)) // never send to myself
                 return;
 
             switch (obj.command) {
                 case PhoneCommand.CallMe:
-                    // classRoom in this method is the parameter, which hides the field of the same
-                    // name. The busy reply therefore goes through the room the request came from.
+                    // The busy reply goes through the room the request came from.
                     if (State != PhoneState.None) {
                         // I am busy, return decline
-                        SendCommand(destination, classRoom, new PhoneCommandObject(PhoneCommand.Decline, string.Empty));
+                        SendCommand(sender, cr, new PhoneCommandObject(PhoneCommand.Decline, string.Empty));
                         return;
                     }
                     // Set before SetState so that OnCallStateChanged reports the caller.
-                    callDestination = destination;
+                    callDestination = sender;
                     SetState(PhoneState.Ringing);
                     return;
 
                 case PhoneCommand.CallingYou:
-                            callDestination = destination;
+                            callDestination = sender;
                             SetState(PhoneState.InACall);
                             return;
 
                 case PhoneCommand.OurSessionIs:
-                            callDestination = destination;
+                            callDestination = sender;
                             ourSessionID = obj.arg;
                             SetState(PhoneState.WaitSetupCall);
                             return;
@@ -862,7 +857,7 @@ namespace PhoneControl {
                 case PhoneCommand.Decline:
                     // Only a Decline from the current partner ends the call. A Decline from anyone
                     // else is ignored.
-                    if (destination.Equals(callDestination)) { // should always equal but do it anyway
+                    if (sender.Equals(callDestination)) { // should always equal but do it anyway
                         SetState(PhoneState.None);
                         callDestination = null;
                     }
