@@ -573,12 +573,12 @@ namespace PhoneControl {
             if (eoc == null)
                 return;
 
-            // SetCallingYou does nothing unless State is still Ringing with a known partner. A
+            // AcceptCall does nothing unless State is still Ringing with a known partner. A
             // call that was declined or paused while ringing passes through StopLoop, which has
             // already cleared answerPending.
             if (answerPending) {
                 answerPending = false;
-                SetCallingYou();       // it started phone ringing, let's make the reply now
+                AcceptCall();       // it started phone ringing, let's make the reply now
             }
 
             if (playLoop) {
@@ -670,7 +670,7 @@ namespace PhoneControl {
                 // MakeCall moves State to Calling, so this Ringing check cannot fire on the same
                 // click that started a call.
                 if (State == PhoneState.Ringing) { // same as pressing accept
-                    SetCallingYou();
+                    AcceptCall();
                 }
             }
         }
@@ -695,7 +695,7 @@ namespace PhoneControl {
             }
         }
 
-        private void MakeDecision() {
+        private void ResetCall() {
             // DropCall returns early when there is no partner or state manager, so the state is
             // reset below in either case.
             if (State != PhoneState.None)
@@ -740,7 +740,7 @@ namespace PhoneControl {
                     break;
 
                 case MainState.Disabled:
-                    MakeDecision();
+                    ResetCall();
                     break;
 
                 case MainState.Paused:
@@ -775,7 +775,7 @@ namespace PhoneControl {
             SendCommand(destination, classRoom, new PhoneCommandObject(PhoneCommand.CallMe, string.Empty));// send a call command to the destination
         }
 
-        private void SetCallingYou() {  // mean accept the call
+        private void AcceptCall() {
             if (stateManager == null)
                 return;
 
